@@ -1,0 +1,9 @@
+namespace Daltevan.DownloadManager
+{
+    /// <summary>
+    /// Has no members and is not used by the manager types shown.
+    /// </summary>
+    public class DownloadItem
+    {
+    }
+}

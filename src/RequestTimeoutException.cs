@@ -1,0 +1,15 @@
+using System.IO;
+
+namespace Daltevan.DownloadManager
+{
+    /// <summary>
+    /// describes a connection timeout while connecting to a resource online
+    /// </summary>
+    public class RequestTimeoutException : IOException
+    {
+        public RequestTimeoutException(string message) : base(message)
+        {
+
+        }
+    }
+}
