@@ -7,7 +7,7 @@ namespace Daltevan.DownloadManager
     /// Describes a queue-driven downloader that works through items one at a time on a background
     /// loop.
     /// </summary>
-    public interface IDownloadManager<TDownloadItem> where TDownloadItem : IDownloadItem
+    public partial interface IDownloadManager<TDownloadItem> where TDownloadItem : IDownloadItem
     {
         /// <summary>
         /// adds item to download queue.

@@ -3,13 +3,12 @@ using System;
 namespace Daltevan.DownloadManager
 {
     /// <summary>
-    /// Constructors are internal, so only this assembly can create the exception; outside code can
-    /// still catch it.
+    /// The constructors here are internal, so only this assembly can create the exception with
+    /// them; outside code can still catch it.
     /// </summary>
-    public class RequestTimeoutException : Exception
+    public partial class RequestTimeoutException
     {
         internal RequestTimeoutException() : base() { }
-        internal RequestTimeoutException(string message) : base(message) { }
         internal RequestTimeoutException(string message, Exception inner) : base(message, inner) { }
     }
 }

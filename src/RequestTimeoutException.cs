@@ -5,7 +5,7 @@ namespace Daltevan.DownloadManager
     /// <summary>
     /// describes a connection timeout while connecting to a resource online
     /// </summary>
-    public class RequestTimeoutException : IOException
+    public partial class RequestTimeoutException : IOException
     {
         public RequestTimeoutException(string message) : base(message)
         {
