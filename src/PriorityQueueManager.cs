@@ -60,8 +60,7 @@ namespace Daltevan.DownloadManager
         }
 
         /// <summary>
-        /// Index 0 is the lowest-priority end, and Peek reads the tail, so an item inserted here is
-        /// dequeued last rather than first, despite the method name.
+        /// Appends at the tail, which Peek reads, so the item is dequeued next.
         /// </summary>
         public bool EnqueueOnTop(TPriorityDownloadItem downloadItem)
         {
@@ -69,13 +68,8 @@ namespace Daltevan.DownloadManager
             {
                 if (Exists(downloadItem)) return false;
                 var item = (TPriorityDownloadItem)downloadItem.Clone();
-                if (HasItems)
-                {
-                    // Inserting here ignores Priority, so ascending order holds only if the item's
-                    // priority is no greater than the current first item's.
-                    items.Insert(0, item);
-                    return true;
-                }
+                // Appending here ignores Priority, so ascending order holds only if the item's
+                // priority is no less than the current last item's.
                 items.Add(item);
                 return true;
             }
