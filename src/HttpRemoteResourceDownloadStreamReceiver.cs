@@ -21,9 +21,7 @@ namespace Daltevan.DownloadManager
 
         public async Task<Stream> ReceiveStream(TDownloadItem source)
         {
-            // Uses only the URI's AbsolutePath, so the scheme, host and query are not passed to
-            // the stream.
-            return new HttpRemoteResourceStream(source.SourceUri.AbsolutePath, ContentLength.Value, httpMsgHandler, bufferSize, readTimeout);
+            return new HttpRemoteResourceStream(source.SourceUri.AbsoluteUri, ContentLength.Value, httpMsgHandler, bufferSize, readTimeout);
         }
 
         /// <summary>

@@ -84,10 +84,11 @@ namespace Daltevan.DownloadManager
                     throw new ArgumentOutOfRangeException(nameof(value), value, "value cannot exceed stream length");
                 }
 
-                // Both positions move together. Any bytes still buffered are kept, so a read after
-                // a seek can return data from the old position.
+                // Both positions move together. The buffered bytes belong to the old position, so
+                // they are dropped and the next read fetches a range from the new one.
                 nextReadPosition = value;
                 nextRequestPosition = value;
+                buffer.Clear();
             }
         }
 
@@ -179,9 +180,7 @@ namespace Daltevan.DownloadManager
                     {
                         if (response.StatusCode == HttpStatusCode.RequestTimeout)
                         {
-                            // client.BaseAddress is never set in this class, so the message shows
-                            // it empty.
-                            throw new RequestTimeoutException(string.Format("response statuscode = {0} at {1}", response.StatusCode, client.BaseAddress));
+                            throw new RequestTimeoutException(string.Format("response statuscode = {0} at {1}", response.StatusCode, uriFromRange));
                         }
 
                         string errorDescription = $"received http status {response.StatusCode} for url {uriFromRange}";
@@ -228,9 +227,9 @@ namespace Daltevan.DownloadManager
                     Position = Position + offset;
                     break;
                 case SeekOrigin.End:
-                    // SeekOrigin.End subtracts the offset, so Seek(1, End) lands on the last byte.
+                    // SeekOrigin.End adds the offset, so Seek(-1, End) lands on the last byte.
                     // Seek(0, End) throws because Position must be less than Length.
-                    Position = Length - offset;
+                    Position = Length + offset;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(origin));
