@@ -16,12 +16,11 @@ namespace Daltevan.DownloadManager
             {
                 foreach (var subDir in info.EnumerateDirectories())
                 {
-                    // Deletes subfolders first; the recursive Delete below already removes the
-                    // entire tree, including when recursive is false.
+                    // Deletes subfolders first; the Delete below then removes the files left.
                     DeleteDirectory(subDir.FullName, true);
                 }
             }
-            info.Delete(true);
+            info.Delete(recursive);
         }
 
         public bool DirectoryExists(string path)
