@@ -306,6 +306,13 @@ namespace Daltevan.DownloadManager
                     {
                         PendingQueue.RemoveFromQueue(_currentDownloadItem);
 
+                        // Started is set before the Started event, so a RemoveFromQueue from its
+                        // handler marks the item for cancellation and isn't overwritten.
+                        lock (_currentDownloadItemStateLock)
+                        {
+                            _currentDownloadItemState = DownloadState.Started;
+                        }
+
                         try
                         {
                             OnItemDownloadStarted(new DownloadManagerItemEventArgs<TFileDownloadItem>(_currentDownloadItem));
@@ -313,11 +320,6 @@ namespace Daltevan.DownloadManager
                         catch (Exception e)
                         {
                             Logger.Debug(Tag, "Unhandled exception at OnItemDownloadStarted: " + e.Message + Environment.NewLine + e.StackTrace);
-                        }
-
-                        lock (_currentDownloadItemStateLock)
-                        {
-                            _currentDownloadItemState = DownloadState.Started;
                         }
 
                         bool isDownloadCanceledOnPurpose = false;
@@ -452,9 +454,9 @@ namespace Daltevan.DownloadManager
                                 isDownloadCanceledOnPurpose = true; // not canceled on purpose, but set in order to suppress the finished event
                                 OnItemDownloadError(new DownloadManagerItemErrorEventArgs<TFileDownloadItem>(_currentDownloadItem, e));
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                Logger.Debug(Tag, "Unhandled exception at OnItemDownloadError: " + e.Message + Environment.NewLine + e.StackTrace);
+                                Logger.Debug(Tag, "Unhandled exception at OnItemDownloadError: " + ex.Message + Environment.NewLine + ex.StackTrace);
                             }
                         }
 
@@ -502,7 +504,9 @@ namespace Daltevan.DownloadManager
                 }
 
                 // The queue is checked again here because items may have been added after the
-                // inner loop saw it empty.
+                // inner loop saw it empty. The non-empty event is reset before that check, so an
+                // Enqueue that lands after the check still wakes the idle wait below.
+                _nonEmptyQueueEvent.Reset();
                 if (PendingQueue.HasItems)
                 {
                     Logger.Debug(Tag, "downloadTask PendingQueue has item(s)");
@@ -515,7 +519,6 @@ namespace Daltevan.DownloadManager
 
                     Logger.Debug(Tag, "downloadTask PendingQueue has no items");
                     _emptyQueueEvent.Set();
-                    _nonEmptyQueueEvent.Reset();
 
                     // Raise OnEmptyQueueEvent
                     OnQueueEmpty();

@@ -79,7 +79,7 @@ namespace Daltevan.DownloadManager
                 {
                     throw new ArgumentOutOfRangeException(nameof(value), value, "value cannot be negative");
                 }
-                else if (value >= this.Length)
+                else if (value > this.Length)
                 {
                     throw new ArgumentOutOfRangeException(nameof(value), value, "value cannot exceed stream length");
                 }
@@ -227,8 +227,8 @@ namespace Daltevan.DownloadManager
                     Position = Position + offset;
                     break;
                 case SeekOrigin.End:
-                    // SeekOrigin.End adds the offset, so Seek(-1, End) lands on the last byte.
-                    // Seek(0, End) throws because Position must be less than Length.
+                    // SeekOrigin.End adds the offset, so Seek(-1, End) lands on the last byte and
+                    // Seek(0, End) on the end, where Read returns 0.
                     Position = Length + offset;
                     break;
                 default:

@@ -11,10 +11,13 @@ namespace Daltevan.DownloadManager
 
         public long? ContentLength { get; protected set; }
 
+        /// <summary>
+        /// One client for all calls, so each call doesn't leave a client and its connections behind.
+        /// </summary>
+        private static readonly HttpClient httpClient = new HttpClient();
+
         public async Task<Stream> ReceiveStream(TDownloadItem source)
         {
-            // A new HttpClient is created for each call and is never disposed.
-            var httpClient = new HttpClient();
             // ResponseHeadersRead returns once the headers arrive, so the body is streamed rather
             // than buffered in memory.
             var response = await httpClient.SendAsync(
@@ -22,7 +25,11 @@ namespace Daltevan.DownloadManager
                 HttpCompletionOption.ResponseHeadersRead);
 
             // Any non-success status yields null rather than an exception, so callers must check
-            // for null.
+            // for null. Such a response is disposed first, which releases its connection.
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+            }
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync() : null;
         }
     }

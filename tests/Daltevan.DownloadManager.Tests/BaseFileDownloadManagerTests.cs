@@ -31,8 +31,8 @@ namespace Daltevan.DownloadManager.Tests
             public readonly ConcurrentQueue<string> LogTags = new ConcurrentQueue<string>();
             public Action<IFileDownloadItem> ChunkRead = item => { };
 
-            public Manager(Func<IFileDownloadItem, IDownloadStreamReceiver<IFileDownloadItem>> receiver)
-                : base(new FileListQueueManager())
+            public Manager(Func<IFileDownloadItem, IDownloadStreamReceiver<IFileDownloadItem>> receiver, FileListQueueManager queue = null)
+                : base(queue ?? new FileListQueueManager())
             {
                 this.receiver = receiver;
                 Logger = this;
@@ -107,6 +107,29 @@ namespace Daltevan.DownloadManager.Tests
             {
                 StartOffset = length;
                 ContentLength = length;
+            }
+        }
+
+        /// <summary>
+        /// Runs Late when the loop finds the queue empty for the second time, at the loop's last
+        /// look before it goes idle, where another thread's Enqueue can land.
+        /// </summary>
+        private sealed class LateEnqueueQueue : FileListQueueManager, IDownloadQueueManager<IFileDownloadItem>
+        {
+            public Action Late;
+            private int emptyLooks;
+
+            public new bool HasItems
+            {
+                get
+                {
+                    bool hasItems = base.HasItems;
+                    if (!hasItems && ++emptyLooks == 2)
+                    {
+                        Late();
+                    }
+                    return hasItems;
+                }
             }
         }
 
@@ -206,6 +229,21 @@ namespace Daltevan.DownloadManager.Tests
             Assert.Equal(new[] { "current.bin started", "current.bin cancelled", "current.bin removed True" }, manager.EventsOf("current.bin"));
             Assert.Equal(new[] { "pending.bin removed True" }, manager.EventsOf("pending.bin"));
             Assert.False(manager.HasItemInQueue(current));
+        }
+
+        [Fact]
+        public void AnItemEnqueuedAsTheLoopGoesIdleIsDownloaded()
+        {
+            var bytes = server.WriteFile("late.bin", 5000);
+            var queue = new LateEnqueueQueue();
+            var manager = new Manager(item => new HttpStreamReceiver<IFileDownloadItem>(), queue);
+            queue.Late = () => manager.Enqueue(Item("late.bin"));
+
+            manager.Start();
+            Within(() => SpinWait.SpinUntil(() => manager.Events.Contains("late.bin finished")));
+            manager.Stop();
+
+            Assert.Equal(bytes, manager.Files["late.bin"].ToArray());
         }
 
         [Fact]
