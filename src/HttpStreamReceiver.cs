@@ -26,11 +26,12 @@ namespace Daltevan.DownloadManager
 
             // Any non-success status yields null rather than an exception, so callers must check
             // for null. Such a response is disposed first, which releases its connection.
-            if (!response.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode)
             {
-                response.Dispose();
+                return await response.Content.ReadAsStreamAsync();
             }
-            return response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync() : null;
+            response.Dispose();
+            return null;
         }
     }
 }
