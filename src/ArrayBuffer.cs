@@ -24,7 +24,7 @@ namespace Daltevan.DownloadManager
         {
             get
             {
-                return checked((int)_array.Length);
+                return _array.Length;
             }
         }
 
@@ -51,21 +51,21 @@ namespace Daltevan.DownloadManager
                 {
                     // Example: with size 10, offset 6 and length 2, putting 5 bytes moves the two
                     // bytes to index 0 and then writes at index 2.
-                    Buffer.BlockCopy(_array, _offset, _array, 0, (int)_length);
+                    Buffer.BlockCopy(_array, _offset, _array, 0, _length);
                 }
                 _offset = 0;
                 Debug.Assert(_array.Length >= count + _length, "_array.Length >= count + _length");
             }
-            Buffer.BlockCopy(from, offset, _array, (int)_offset + (int)_length, (int)count);
-            _length += (int)count;
+            Buffer.BlockCopy(from, offset, _array, _offset + _length, count);
+            _length += count;
         }
 
         public void Discard(int count)
         {
             Debug.Assert(count >= 0 && count <= _length, "count >= 0 && count <= _length");
 
-            _length -= (int)count;
-            _offset += (int)count;
+            _length -= count;
+            _offset += count;
 
             // Moving the window back to the start once it is empty avoids shifting data on the
             // next Put.
