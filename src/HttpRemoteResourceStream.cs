@@ -50,9 +50,8 @@ namespace Daltevan.DownloadManager
             nextRequestPosition = nextReadPosition = 0;
             Length = length;
 
-            // Uses 80 KiB by default, the same as DefaultBufferKiloBytes. The buffer size is the
-            // largest range fetched per request.
-            buffer = new ArrayBuffer(bufferSize ?? 80 * 1024);
+            // The buffer size is the largest range fetched per request.
+            buffer = new ArrayBuffer(bufferSize ?? DefaultBufferKiloBytes * 1024);
         }
 
         public override bool CanRead => true;
