@@ -6,7 +6,7 @@ namespace Daltevan.DownloadManager
 {
     /// <summary>
     /// Implements IDownloadManager. Very basic abstract class for implementing download managers. When deriving class, extend
-    /// DownloadQueueManager (for implementing DownloadItem class based queue management) and DownloadManagerBase (for implementing Background Thread Download)
+    /// IDownloadQueueManager (for implementing DownloadItem class based queue management) and BaseFileDownloadManager (for implementing Background Thread Download)
     /// </summary>
     public abstract class BaseDownloadManager<TDownloadItem> : IDownloadManager<TDownloadItem>
         where TDownloadItem : IDownloadItem
