@@ -1,6 +1,3 @@
-using Daltevan.DownloadManager.Log;
-using System.Collections.Generic;
-
 namespace Daltevan.DownloadManager
 {
     /// <summary>
