@@ -161,9 +161,9 @@ namespace Daltevan.DownloadManager
                     // raise event, when actually was removed
                     try
                     {
-#pragma warning disable 618
+#pragma warning disable 612, 618
                         OnQueueItemRemoved(downloadItem);
-#pragma warning restore 618
+#pragma warning restore 612, 618
                     }
                     catch (Exception ex)
                     {
@@ -477,7 +477,7 @@ namespace Daltevan.DownloadManager
                         lock (_currentDownloadItemLock)
                         {
                             // for backward compatibility
-#pragma warning disable 618
+#pragma warning disable 612, 618
                             try
                             {
                                 OnQueueItemRemoved(_currentDownloadItem);
@@ -486,7 +486,7 @@ namespace Daltevan.DownloadManager
                             {
                                 Logger.Debug(Tag, "Unhandled exception at OnQueueItemRemoved: " + e.Message + Environment.NewLine + e.StackTrace);
                             }
-#pragma warning restore 618
+#pragma warning restore 612, 618
 
                             // this is exactly the same as the obsolete OnQueueItemRemoved call.
                             try
