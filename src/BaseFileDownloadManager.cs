@@ -198,16 +198,16 @@ namespace Daltevan.DownloadManager
                 }
             }
 
-            bool r = true;
+            bool allRemoved = true;
             // Every item is tried, even after one fails. The result is true only if every removal
             // succeeded.
             foreach (var downloadItem in downloadItems)
             {
                 Logger.Debug(Tag, "RemoveAllFromQueue - removing item=" + downloadItem.DestinationFileName);
-                r &= RemoveFromQueue(downloadItem);
+                allRemoved &= RemoveFromQueue(downloadItem);
             }
 
-            return r;
+            return allRemoved;
         }
 
         public override bool ClearQueue()
